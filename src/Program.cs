@@ -1,0 +1,205 @@
+using Microsoft.Win32;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace PropEditor_RemoveApp_WinForms
+{
+    static class Program
+    {
+        /// <summary>
+        /// Both flags are static and only ever set to true, so a match in either registry view
+        /// stays recorded for the rest of the run.
+        /// </summary>
+        private static bool bIsExist = false;
+        private static bool bIsUninstalled = false;
+
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+
+            var bRet = IsProgramInstalled();
+            // This prints whether a product entry was found, not the uninstall result returned by
+            // IsProgramInstalled.
+            Console.WriteLine("Uninstallation staus:" + bIsExist.ToString());
+        }
+
+        /// <summary>
+        /// To check ithe programm is installed or not
+        /// </summary>
+        /// <returns>true false</returns>
+        public static bool IsProgramInstalled()
+        {
+            // Any exception here, such as an unparsable DisplayVersion, ends the whole scan. The
+            // result is whatever bIsUninstalled held at that point.
+            try
+            {
+                //Check for both 32 bit and 64 bit
+                string[] strPathFor32x64 = { @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall", @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall" };
+                string[] subKeyApp;
+                foreach (string strPath in strPathFor32x64)
+                {
+                    // The Wow6432Node view is searched first. A hive that cannot be opened is
+                    // skipped rather than treated as an error.
+                    RegistryKey uninstallKey = Registry.LocalMachine.OpenSubKey(strPath, false);
+                    if (uninstallKey == null)
+                        continue;
+                    subKeyApp = uninstallKey.GetSubKeyNames();
+                    foreach (string appKeyName in subKeyApp)
+                    {
+                        // Convert.ToString turns a missing value into an empty string, so entries
+                        // without a DisplayName never match.
+                        Object appDisplayName = Registry.LocalMachine.OpenSubKey(strPath + @"\" + appKeyName).GetValue("DisplayName");
+                        Object appDisplayVersion = Registry.LocalMachine.OpenSubKey(strPath + @"\" + appKeyName).GetValue("DisplayVersion");
+
+                        //Check for SSMPropEditor context
+                        if (Convert.ToString(appDisplayName).ToUpper().Contains("SSMPROPEDIT"))
+                        {
+                            //chk for appln plugins in InstallLocation
+                            //InstallLocation strInstallLocation = ApplicationPlugins or ""
+                            string strInstallLocation = Convert.ToString(Registry.LocalMachine.OpenSubKey(strPath + @"\" + appKeyName).GetValue("InstallLocation"));
+                            // Plugin installs are skipped. An empty InstallLocation counts as a
+                            // main product install.
+                            if (!strInstallLocation.ToUpper().Contains("APPLICATIONPLUGINS"))
+                            {
+                                bIsExist = true;
+
+                                Console.WriteLine("Installed SSMPropEditor is found- " + appDisplayName);
+                                //Check for uninstall string for forcing to silent uninstall
+                                string stringUninstMethod = Convert.ToString(Registry.LocalMachine.OpenSubKey(strPath + @"\" + appKeyName).GetValue("UninstallString"));
+                                Console.WriteLine("Uninstall string for SSMPropEditor is found- " + stringUninstMethod);
+
+                                //Start comparing
+                                var strAppDispName = Convert.ToString(appDisplayVersion).Trim();
+                                bool bIsLatest = false;
+                                Version oldVersion = new Version("6.1");
+                                // A missing DisplayVersion gives an empty string, and the Version
+                                // constructor throws on it.
+                                Version newVersion = new Version(strAppDispName);
+                                //result
+                                var VersionDiffResult = oldVersion.CompareTo(newVersion);
+                                // CompareTo returns 1 only when the installed version is below
+                                // 6.1. For example, "5.2" gives 1, while "6.1" and "7.0" fall to
+                                // the else branch and are left installed.
+                                if (VersionDiffResult == 1)
+                                {
+                                    bIsLatest = true;
+                                    try
+                                    {
+                                        // The prefix check is case-insensitive, so "MsiExec.exe
+                                        // /X{...}" qualifies.
+                                        if (!string.IsNullOrEmpty(stringUninstMethod) && stringUninstMethod.ToUpper().Trim().StartsWith("MSIEXEC.EXE") && stringUninstMethod.Contains('{'))
+                                        {
+                                            // Everything from the first brace onward is kept. For
+                                            // example, "MsiExec.exe /X{ABC}" becomes "{ABC}".
+                                            stringUninstMethod = stringUninstMethod.Trim().Substring(stringUninstMethod.IndexOf('{'));
+                                            bIsUninstalled = RunUninstallMSI(stringUninstMethod, "GUID", bIsLatest);
+                                        }
+                                        else if (!string.IsNullOrEmpty(stringUninstMethod) && stringUninstMethod.Contains('"'))
+                                        {
+                                            // Every quote is removed, not only the surrounding
+                                            // pair, so a quoted path with trailing arguments
+                                            // collapses into one string.
+                                            if (stringUninstMethod.StartsWith("\""))
+                                                stringUninstMethod = stringUninstMethod.Replace('"', ' ').Trim();
+
+                                            // The path is re-quoted only when the whole string is
+                                            // an existing file, so a path with spaces stays a
+                                            // single token.
+                                            if (File.Exists(stringUninstMethod)) //for paths with space coming
+                                            {
+                                                stringUninstMethod = Convert.ToString(stringUninstMethod).Trim();
+                                                stringUninstMethod = '"' + stringUninstMethod + '"';
+                                            }
+                                            bIsUninstalled = RunUninstallMSI(stringUninstMethod, "LOCATION", bIsLatest);
+                                        }
+                                        else
+                                        {
+                                            // With no usable uninstall string, the registry key
+                                            // name itself is started as the program.
+                                            stringUninstMethod = Convert.ToString(appKeyName).Trim();
+                                            bIsUninstalled = RunUninstallMSI(stringUninstMethod, "", false);
+                                        }
+                                    }
+                                    catch (Exception)
+                                    {
+                                    }
+                                }
+                                else
+                                {
+                                    //EXSISTING version
+                                    bIsLatest = false;
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+            return bIsUninstalled;
+        }
+
+        /// <summary>
+        /// To Run unistall process
+        /// </summary>
+        /// <param name="param1"></param>
+        /// <param name="bLatest"></param>
+        /// <returns></returns>
+        public static bool RunUninstallMSI(string param1, string strType = "", bool bLatest = false)
+        {
+            try
+            {
+                Console.WriteLine("Starting to uninstall application");
+                ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo();
+                
+                // strType chooses how param1 is interpreted: as a product code for msiexec, or as
+                // an executable path. Any other non-empty value leaves psi with no file name, so
+                // Process.Start throws.
+                if (strType.ToUpper().Trim() == "GUID")
+                {
+                    if (bLatest)
+                        psi = new System.Diagnostics.ProcessStartInfo("cmd.exe", string.Format("msiexec.exe /i {0}", param1));
+                    else
+                        psi = new System.Diagnostics.ProcessStartInfo("cmd.exe", string.Format(@"/c start /MIN /wait msiexec.exe /x {0} /quiet", param1));
+                }
+                else if (strType.ToUpper().Trim() == "LOCATION")
+                {
+                    if (bLatest)
+                        psi = new System.Diagnostics.ProcessStartInfo(param1);
+                    else
+                        psi = new System.Diagnostics.ProcessStartInfo(param1, "/SILENT");
+                }
+                else if (string.IsNullOrEmpty(strType))
+                    psi = new System.Diagnostics.ProcessStartInfo(param1);
+
+
+                psi.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+                // Shell execution is turned off so that CreateNoWindow takes effect.
+                psi.UseShellExecute = false;
+                psi.CreateNoWindow = true;
+
+                var proc = Process.Start(psi);
+                // This blocks until the uninstaller exits. The exit code is not read, so true only
+                // means the process ran to completion.
+                proc.WaitForExit();
+                Console.WriteLine("Application uninstalled successfully!");
+                return true;
+            }
+            catch (Exception)
+            {
+                Console.WriteLine("There was a problem uninstalling the application!");
+                return false;
+            }
+        }
+
+    }
+}
