@@ -99,7 +99,7 @@ namespace PropEditor_RemoveApp_WinForms
                                         {
                                             // Everything from the first brace onward is kept. For
                                             // example, "MsiExec.exe /X{ABC}" becomes "{ABC}".
-                                            stringUninstMethod = stringUninstMethod.Trim().Substring(stringUninstMethod.IndexOf('{'));
+                                            stringUninstMethod = stringUninstMethod.Trim().Substring(stringUninstMethod.Trim().IndexOf('{'));
                                             bIsUninstalled = RunUninstallMSI(stringUninstMethod, "GUID", bIsLatest);
                                         }
                                         else if (!string.IsNullOrEmpty(stringUninstMethod) && stringUninstMethod.Contains('"'))
