@@ -167,7 +167,7 @@ namespace PropEditor_RemoveApp_WinForms
                 if (strType.ToUpper().Trim() == "GUID")
                 {
                     if (bLatest)
-                        psi = new System.Diagnostics.ProcessStartInfo("cmd.exe", string.Format("msiexec.exe /i {0}", param1));
+                        psi = new System.Diagnostics.ProcessStartInfo("cmd.exe", string.Format("/c msiexec.exe /x {0}", param1));
                     else
                         psi = new System.Diagnostics.ProcessStartInfo("cmd.exe", string.Format(@"/c start /MIN /wait msiexec.exe /x {0} /quiet", param1));
                 }

@@ -64,7 +64,7 @@ namespace PropEditor_RemoveApp_WinForms.Tests
                 "Installed SSMPropEditor is found- SSMPropEditor 5.2\n" +
                 "Uninstall string for SSMPropEditor is found- MsiExec.exe /X{AAA}\n" +
                 "Starting to uninstall application\n" +
-                "cmd.exe msiexec.exe /i {AAA}\n" +
+                "cmd.exe /c msiexec.exe /x {AAA}\n" +
                 "Application uninstalled successfully!\n" +
                 "Uninstallation staus:True\n",
                 RunProgram());
@@ -97,7 +97,7 @@ namespace PropEditor_RemoveApp_WinForms.Tests
         [Theory]
         [InlineData("{AAA}", "\"cmd.exe\"", "cmd.exe \n")]
         [InlineData("cmd.exe", "", "cmd.exe \n")]
-        [InlineData("{AAA}", "  MsiExec.exe /X{AAA}", "cmd.exe msiexec.exe /i {AAA}\n")]
+        [InlineData("{AAA}", "  MsiExec.exe /X{AAA}", "cmd.exe /c msiexec.exe /x {AAA}\n")]
         public void OtherUninstallStringsStartTheirUninstaller(string keyName, string uninstallString, string started)
         {
             AddEntry(Uninstall64, keyName, "SSMPropEditor 5.2", "5.2", uninstallString);
