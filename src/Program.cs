@@ -104,21 +104,25 @@ namespace PropEditor_RemoveApp_WinForms
                                         }
                                         else if (!string.IsNullOrEmpty(stringUninstMethod) && stringUninstMethod.Contains('"'))
                                         {
-                                            // Every quote is removed, not only the surrounding
-                                            // pair, so a quoted path with trailing arguments
-                                            // collapses into one string.
+                                            // A leading quoted path is taken out of its quotes, and
+                                            // what follows the closing quote is kept as the
+                                            // uninstaller's arguments.
+                                            string strArguments = "";
                                             if (stringUninstMethod.StartsWith("\""))
-                                                stringUninstMethod = stringUninstMethod.Replace('"', ' ').Trim();
+                                            {
+                                                string[] strParts = stringUninstMethod.Split(new[] { '"' }, 3);
+                                                stringUninstMethod = strParts[1].Trim();
+                                                strArguments = strParts.Length > 2 ? strParts[2].Trim() : "";
+                                            }
 
-                                            // The path is re-quoted only when the whole string is
-                                            // an existing file, so a path with spaces stays a
-                                            // single token.
+                                            // The path is re-quoted only when it is an existing
+                                            // file, so a path with spaces stays a single token.
                                             if (File.Exists(stringUninstMethod)) //for paths with space coming
                                             {
                                                 stringUninstMethod = Convert.ToString(stringUninstMethod).Trim();
                                                 stringUninstMethod = '"' + stringUninstMethod + '"';
                                             }
-                                            bIsUninstalled = RunUninstallMSI(stringUninstMethod, "LOCATION", bIsLatest);
+                                            bIsUninstalled = RunUninstallMSI(stringUninstMethod, "LOCATION", bIsLatest, strArguments);
                                         }
                                         else
                                         {
@@ -153,8 +157,9 @@ namespace PropEditor_RemoveApp_WinForms
         /// </summary>
         /// <param name="param1"></param>
         /// <param name="bLatest"></param>
+        /// <param name="strArguments">the arguments for a LOCATION uninstaller</param>
         /// <returns></returns>
-        public static bool RunUninstallMSI(string param1, string strType = "", bool bLatest = false)
+        public static bool RunUninstallMSI(string param1, string strType = "", bool bLatest = false, string strArguments = "")
         {
             try
             {
@@ -174,7 +179,7 @@ namespace PropEditor_RemoveApp_WinForms
                 else if (strType.ToUpper().Trim() == "LOCATION")
                 {
                     if (bLatest)
-                        psi = new System.Diagnostics.ProcessStartInfo(param1);
+                        psi = new System.Diagnostics.ProcessStartInfo(param1, strArguments);
                     else
                         psi = new System.Diagnostics.ProcessStartInfo(param1, "/SILENT");
                 }

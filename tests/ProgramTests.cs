@@ -95,7 +95,7 @@ namespace PropEditor_RemoveApp_WinForms.Tests
         }
 
         [Theory]
-        [InlineData("{AAA}", "\"cmd.exe\"", "cmd.exe \n")]
+        [InlineData("{AAA}", "\"cmd.exe\" /uninstall", "cmd.exe /uninstall\n")]
         [InlineData("cmd.exe", "", "cmd.exe \n")]
         [InlineData("{AAA}", "  MsiExec.exe /X{AAA}", "cmd.exe /c msiexec.exe /x {AAA}\n")]
         public void OtherUninstallStringsStartTheirUninstaller(string keyName, string uninstallString, string started)
