@@ -115,8 +115,9 @@ namespace PropEditor_RemoveApp_WinForms
                                                 strArguments = strParts.Length > 2 ? strParts[2].Trim() : "";
                                             }
 
-                                            // The path is re-quoted only when it is an existing
-                                            // file, so a path with spaces stays a single token.
+                                            // The path is re-quoted only when it is
+                                            // an existing file, so a path with spaces stays a
+                                            // single token.
                                             if (File.Exists(stringUninstMethod)) //for paths with space coming
                                             {
                                                 stringUninstMethod = Convert.ToString(stringUninstMethod).Trim();
