@@ -128,9 +128,9 @@ namespace PropEditor_RemoveApp_WinForms
                                         else
                                         {
                                             // With no usable uninstall string, the registry key
-                                            // name itself is started as the program.
+                                            // name, an MSI install's product code, is uninstalled.
                                             stringUninstMethod = Convert.ToString(appKeyName).Trim();
-                                            bIsUninstalled = RunUninstallMSI(stringUninstMethod, "", false);
+                                            bIsUninstalled = RunUninstallMSI(stringUninstMethod, "GUID", false);
                                         }
                                     }
                                     catch (Exception)

@@ -96,7 +96,7 @@ namespace PropEditor_RemoveApp_WinForms.Tests
 
         [Theory]
         [InlineData("{AAA}", "\"cmd.exe\" /uninstall", "cmd.exe /uninstall\n")]
-        [InlineData("cmd.exe", "", "cmd.exe \n")]
+        [InlineData("{123}", "", "cmd.exe /c start /MIN /wait msiexec.exe /x {123} /quiet\n")]
         [InlineData("{AAA}", "  MsiExec.exe /X{AAA}", "cmd.exe /c msiexec.exe /x {AAA}\n")]
         public void OtherUninstallStringsStartTheirUninstaller(string keyName, string uninstallString, string started)
         {
