@@ -37,7 +37,7 @@ namespace PropEditor_RemoveApp_WinForms
         /// <returns>true false</returns>
         public static bool IsProgramInstalled()
         {
-            // Any exception here, such as an unparsable DisplayVersion, ends the whole scan. The
+            // Any exception here ends the whole scan. The
             // result is whatever bIsUninstalled held at that point.
             try
             {
@@ -82,7 +82,9 @@ namespace PropEditor_RemoveApp_WinForms
                                 Version oldVersion = new Version("6.1");
                                 // A missing DisplayVersion gives an empty string, and the Version
                                 // constructor throws on it.
-                                Version newVersion = new Version(strAppDispName);
+                                // Such an entry is skipped.
+                                if (!Version.TryParse(strAppDispName, out Version newVersion))
+                                    continue;
                                 //result
                                 var VersionDiffResult = oldVersion.CompareTo(newVersion);
                                 // CompareTo returns 1 only when the installed version is below

@@ -116,16 +116,15 @@ namespace PropEditor_RemoveApp_WinForms.Tests
         }
 
         [Fact]
-        public void UnparsableVersionInWow6432NodeEndsTheScan()
+        public void UnparsableVersionInWow6432NodeSkipsOnlyItsEntry()
         {
             AddEntry(Wow6432Node, "{BAD}", "SSMPropEditor", "unknown", "MsiExec.exe /X{BAD}");
             AddEntry(Uninstall64, "{AAA}", "SSMPropEditor 5.2", "5.2", "MsiExec.exe /X{AAA}");
 
             string output = RunProgram();
 
-            Assert.DoesNotContain("SSMPropEditor 5.2", output);
-            Assert.DoesNotContain("Starting to uninstall", output);
-            Assert.EndsWith("Uninstallation staus:True\n", output);
+            Assert.DoesNotContain("/x {BAD}", output);
+            Assert.Contains("Starting to uninstall application\ncmd.exe /c msiexec.exe /x {AAA}\n", output);
         }
     }
 }
