@@ -196,9 +196,11 @@ namespace PropEditor_RemoveApp_WinForms
                 psi.CreateNoWindow = true;
 
                 var proc = Process.Start(psi);
-                // This blocks until the uninstaller exits. The exit code is not read, so true only
-                // means the process ran to completion.
+                // This blocks until the uninstaller exits. An exit code other than 0, or msiexec's
+                // 3010 (done, restart needed), is reported as a problem.
                 proc.WaitForExit();
+                if (proc.ExitCode != 0 && proc.ExitCode != 3010)
+                    throw new Exception("Uninstaller exit code " + proc.ExitCode);
                 Console.WriteLine("Application uninstalled successfully!");
                 return true;
             }
