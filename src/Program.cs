@@ -147,6 +147,7 @@ namespace PropEditor_RemoveApp_WinForms
                             }
                         }
                     }
+                    uninstallKey.Close();
                 }
             }
             catch (Exception)
