@@ -26,9 +26,9 @@ namespace PropEditor_RemoveApp_WinForms
             Application.SetCompatibleTextRenderingDefault(false);
 
             var bRet = IsProgramInstalled();
-            // This prints whether a product entry was found, not the uninstall result returned by
+            // This prints the uninstall result returned by
             // IsProgramInstalled.
-            Console.WriteLine("Uninstallation staus:" + bIsExist.ToString());
+            Console.WriteLine("Uninstallation staus:" + bRet.ToString());
         }
 
         /// <summary>

@@ -83,7 +83,7 @@ namespace PropEditor_RemoveApp_WinForms.Tests
             Assert.DoesNotContain("Plugin", output);
             Assert.DoesNotContain("Other", output);
             Assert.DoesNotContain("Starting to uninstall", output);
-            Assert.EndsWith("Uninstallation staus:True\n", output);
+            Assert.EndsWith("Uninstallation staus:False\n", output);
         }
 
         [Fact]
@@ -112,7 +112,7 @@ namespace PropEditor_RemoveApp_WinForms.Tests
 
             Assert.EndsWith("Starting to uninstall application\n" +
                 "There was a problem uninstalling the application!\n" +
-                "Uninstallation staus:True\n", RunProgram());
+                "Uninstallation staus:False\n", RunProgram());
         }
 
         [Fact]
