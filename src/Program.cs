@@ -197,8 +197,8 @@ namespace PropEditor_RemoveApp_WinForms
                 psi.CreateNoWindow = true;
 
                 var proc = Process.Start(psi);
-                // This blocks until the uninstaller exits. An exit code other than 0, or msiexec's
-                // 3010 (done, restart needed), is reported as a problem.
+                // This blocks until the uninstaller exits. Exit codes other than 0 and 3010 (msiexec's
+                // done, restart needed) are reported as a problem.
                 proc.WaitForExit();
                 if (proc.ExitCode != 0 && proc.ExitCode != 3010)
                     throw new Exception("Uninstaller exit code " + proc.ExitCode);
