@@ -77,13 +77,13 @@ namespace PropEditor_RemoveApp_WinForms
                                 Console.WriteLine("Uninstall string for SSMPropEditor is found- " + stringUninstMethod);
 
                                 //Start comparing
-                                var strAppDispName = Convert.ToString(appDisplayVersion).Trim();
+                                var strAppDispVersion = Convert.ToString(appDisplayVersion).Trim();
                                 bool bIsLatest = false;
                                 Version oldVersion = new Version("6.1");
                                 // A missing DisplayVersion gives an empty string, and the Version
                                 // constructor throws on it.
                                 // Such an entry is skipped.
-                                if (!Version.TryParse(strAppDispName, out Version newVersion))
+                                if (!Version.TryParse(strAppDispVersion, out Version newVersion))
                                     continue;
                                 //result
                                 var VersionDiffResult = oldVersion.CompareTo(newVersion);
