@@ -159,36 +159,36 @@ namespace PropEditor_RemoveApp_WinForms
         /// <summary>
         /// To Run unistall process
         /// </summary>
-        /// <param name="param1"></param>
+        /// <param name="strProductCodeOrPath"></param>
         /// <param name="bLatest"></param>
         /// <param name="strArguments">the arguments for a LOCATION uninstaller</param>
         /// <returns></returns>
-        public static bool RunUninstallMSI(string param1, string strType = "", bool bLatest = false, string strArguments = "")
+        public static bool RunUninstallMSI(string strProductCodeOrPath, string strType = "", bool bLatest = false, string strArguments = "")
         {
             try
             {
                 Console.WriteLine("Starting to uninstall application");
                 ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo();
                 
-                // strType chooses how param1 is interpreted: as a product code for msiexec, or as
+                // strType chooses how strProductCodeOrPath is interpreted: as a product code for msiexec, or as
                 // an executable path. Any other non-empty value leaves psi with no file name, so
                 // Process.Start throws.
                 if (strType.ToUpper().Trim() == "GUID")
                 {
                     if (bLatest)
-                        psi = new System.Diagnostics.ProcessStartInfo("cmd.exe", string.Format("/c msiexec.exe /x {0}", param1));
+                        psi = new System.Diagnostics.ProcessStartInfo("cmd.exe", string.Format("/c msiexec.exe /x {0}", strProductCodeOrPath));
                     else
-                        psi = new System.Diagnostics.ProcessStartInfo("cmd.exe", string.Format(@"/c start /MIN /wait msiexec.exe /x {0} /quiet", param1));
+                        psi = new System.Diagnostics.ProcessStartInfo("cmd.exe", string.Format(@"/c start /MIN /wait msiexec.exe /x {0} /quiet", strProductCodeOrPath));
                 }
                 else if (strType.ToUpper().Trim() == "LOCATION")
                 {
                     if (bLatest)
-                        psi = new System.Diagnostics.ProcessStartInfo(param1, strArguments);
+                        psi = new System.Diagnostics.ProcessStartInfo(strProductCodeOrPath, strArguments);
                     else
-                        psi = new System.Diagnostics.ProcessStartInfo(param1, "/SILENT");
+                        psi = new System.Diagnostics.ProcessStartInfo(strProductCodeOrPath, "/SILENT");
                 }
                 else if (string.IsNullOrEmpty(strType))
-                    psi = new System.Diagnostics.ProcessStartInfo(param1);
+                    psi = new System.Diagnostics.ProcessStartInfo(strProductCodeOrPath);
 
 
                 psi.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
