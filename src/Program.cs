@@ -78,7 +78,7 @@ namespace PropEditor_RemoveApp_WinForms
 
                                 //Start comparing
                                 var strAppDispVersion = Convert.ToString(appDisplayVersion).Trim();
-                                bool bIsLatest = false;
+                                bool bIsOldVersion = false;
                                 Version oldVersion = new Version("6.1");
                                 // A missing DisplayVersion gives an empty string, and the Version
                                 // constructor throws on it.
@@ -92,7 +92,7 @@ namespace PropEditor_RemoveApp_WinForms
                                 // the else branch and are left installed.
                                 if (VersionDiffResult == 1)
                                 {
-                                    bIsLatest = true;
+                                    bIsOldVersion = true;
                                     try
                                     {
                                         // The prefix check is case-insensitive, so "MsiExec.exe
@@ -102,7 +102,7 @@ namespace PropEditor_RemoveApp_WinForms
                                             // Everything from the first brace onward is kept. For
                                             // example, "MsiExec.exe /X{ABC}" becomes "{ABC}".
                                             stringUninstMethod = stringUninstMethod.Trim().Substring(stringUninstMethod.Trim().IndexOf('{'));
-                                            bIsUninstalled = RunUninstallMSI(stringUninstMethod, "GUID", bIsLatest);
+                                            bIsUninstalled = RunUninstallMSI(stringUninstMethod, "GUID", bIsOldVersion);
                                         }
                                         else if (!string.IsNullOrEmpty(stringUninstMethod) && stringUninstMethod.Contains('"'))
                                         {
@@ -125,7 +125,7 @@ namespace PropEditor_RemoveApp_WinForms
                                                 stringUninstMethod = Convert.ToString(stringUninstMethod).Trim();
                                                 stringUninstMethod = '"' + stringUninstMethod + '"';
                                             }
-                                            bIsUninstalled = RunUninstallMSI(stringUninstMethod, "LOCATION", bIsLatest, strArguments);
+                                            bIsUninstalled = RunUninstallMSI(stringUninstMethod, "LOCATION", bIsOldVersion, strArguments);
                                         }
                                         else
                                         {
@@ -142,7 +142,7 @@ namespace PropEditor_RemoveApp_WinForms
                                 else
                                 {
                                     //EXSISTING version
-                                    bIsLatest = false;
+                                    bIsOldVersion = false;
                                 }
                             }
                         }
