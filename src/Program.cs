@@ -160,10 +160,10 @@ namespace PropEditor_RemoveApp_WinForms
         /// To Run unistall process
         /// </summary>
         /// <param name="strProductCodeOrPath"></param>
-        /// <param name="bLatest"></param>
+        /// <param name="bInteractive"></param>
         /// <param name="strArguments">the arguments for a LOCATION uninstaller</param>
         /// <returns></returns>
-        public static bool RunUninstallMSI(string strProductCodeOrPath, string strType = "", bool bLatest = false, string strArguments = "")
+        public static bool RunUninstallMSI(string strProductCodeOrPath, string strType = "", bool bInteractive = false, string strArguments = "")
         {
             try
             {
@@ -175,14 +175,14 @@ namespace PropEditor_RemoveApp_WinForms
                 // Process.Start throws.
                 if (strType.ToUpper().Trim() == "GUID")
                 {
-                    if (bLatest)
+                    if (bInteractive)
                         psi = new System.Diagnostics.ProcessStartInfo("cmd.exe", string.Format("/c msiexec.exe /x {0}", strProductCodeOrPath));
                     else
                         psi = new System.Diagnostics.ProcessStartInfo("cmd.exe", string.Format(@"/c start /MIN /wait msiexec.exe /x {0} /quiet", strProductCodeOrPath));
                 }
                 else if (strType.ToUpper().Trim() == "LOCATION")
                 {
-                    if (bLatest)
+                    if (bInteractive)
                         psi = new System.Diagnostics.ProcessStartInfo(strProductCodeOrPath, strArguments);
                     else
                         psi = new System.Diagnostics.ProcessStartInfo(strProductCodeOrPath, "/SILENT");
