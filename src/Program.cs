@@ -79,14 +79,14 @@ namespace PropEditor_RemoveApp_WinForms
                                 //Start comparing
                                 var strAppDispVersion = Convert.ToString(appDisplayVersion).Trim();
                                 bool bIsOldVersion = false;
-                                Version oldVersion = new Version("6.1");
+                                Version minVersion = new Version("6.1");
                                 // A missing DisplayVersion gives an empty string, and the Version
                                 // constructor throws on it.
                                 // Such an entry is skipped.
-                                if (!Version.TryParse(strAppDispVersion, out Version newVersion))
+                                if (!Version.TryParse(strAppDispVersion, out Version installedVersion))
                                     continue;
                                 //result
-                                var VersionDiffResult = oldVersion.CompareTo(newVersion);
+                                var VersionDiffResult = minVersion.CompareTo(installedVersion);
                                 // CompareTo returns 1 only when the installed version is below
                                 // 6.1. For example, "5.2" gives 1, while "6.1" and "7.0" fall to
                                 // the else branch and are left installed.
